@@ -76,7 +76,7 @@ public static class UpdateService
         File.Copy(currentExecutablePath, temporaryUpdater, true);
         Process.Start(new ProcessStartInfo(
             temporaryUpdater,
-            $"--apply-update {Environment.ProcessId} \"{update.DirectoryPath}\" \"{AppContext.BaseDirectory}\"")
+            $"--apply-update {Environment.ProcessId} \"{update.DirectoryPath}\" \"{Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)}\"")
         {
             UseShellExecute = true,
             WorkingDirectory = Path.GetTempPath()
