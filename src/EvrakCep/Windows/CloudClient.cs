@@ -39,6 +39,146 @@ public sealed class CloudConfiguration
     }
 }
 
+public sealed class CloudClient : IDisposable
+{
+    private readonly SettingsStore _settingsStore;
+    private readonly HttpClient _http;
+    private CloudSession? _session;
+
+    public CloudClient(CloudConfiguration configuration, SettingsStore settingsStore)
+    {
+        _settingsStore = settingsStore;
+        _http = new HttpClient { BaseAddress = new Uri(configuration.SupabaseUrl + "/"), Timeout = TimeSpan.FromMinutes(2) };
+        _http.DefaultRequestHeaders.Add("apikey", configuration.SupabaseAnonKey);
+    }
+
+    public async Task<PairingResponse> CreatePairingAsync(string computerName, CancellationToken cancellationToken)
+    {
+        using var response = await SendAsync(HttpMethod.Post, "functions/v1/create-pairing", new { computerName }, cancellationToken);
+        return await ReadAsync<PairingResponse>(response, cancellationToken);
+    }
+
+    public async Task<int> GetPairedDeviceCountAsync(string computerId, CancellationToken cancellationToken)
+    {
+        using var response = await SendAsync(
+            HttpMethod.Get,
+            $"rest/v1/paired_devices?select=mobile_user_id,paired_at&computer_id=eq.{Uri.EscapeDataString(computerId)}",
+            null,
+            cancellationToken);
+        return (await ReadAsync<List<PairedDevice>>(response, cancellationToken)).Count;
+    }
+
+    public async Task<List<TransferItem>> GetPendingAsync(string computerId, CancellationToken cancellationToken)
+    {
+        using var response = await SendAsync(
+            HttpMethod.Get,
+            $"rest/v1/transfers?select=id,storage_path,original_filename,mime_type&computer_id=eq.{Uri.EscapeDataString(computerId)}&status=eq.pending&order=created_at.asc",
+            null,
+            cancellationToken);
+        return await ReadAsync<List<TransferItem>>(response, cancellationToken);
+    }
+
+    public async Task DownloadAsync(TransferItem item, string targetFolder, CancellationToken cancellationToken)
+    {
+        using (var response = await SendAsync(HttpMethod.Get, "storage/v1/object/transfers/" + item.StoragePath, null, cancellationToken))
+        {
+            await using var file = new FileStream(FreePath(targetFolder, Path.GetFileName(item.OriginalFilename)), FileMode.CreateNew);
+            await response.Content.CopyToAsync(file, cancellationToken);
+        }
+
+        using var _ = await SendAsync(
+            HttpMethod.Patch,
+            $"rest/v1/transfers?id=eq.{Uri.EscapeDataString(item.Id)}",
+            new { status = "downloaded" },
+            cancellationToken);
+    }
+
+    public void Dispose() => _http.Dispose();
+
+    private static string FreePath(string folder, string fileName)
+    {
+        var path = Path.Combine(folder, fileName);
+
+        for (var number = 2; File.Exists(path); number++)
+        {
+            path = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(fileName)} ({number}){Path.GetExtension(fileName)}");
+        }
+
+        return path;
+    }
+
+    private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, object? body, CancellationToken cancellationToken)
+    {
+        var session = await GetSessionAsync(cancellationToken);
+        using var request = new HttpRequestMessage(method, path);
+        request.Headers.Authorization = new("Bearer", session.AccessToken);
+
+        if (body is not null)
+        {
+            request.Content = JsonContent.Create(body, options: JsonDefaults.Options);
+        }
+
+        return EnsureSuccess(await _http.SendAsync(request, cancellationToken));
+    }
+
+    private async Task<CloudSession> GetSessionAsync(CancellationToken cancellationToken)
+    {
+        _session ??= _settingsStore.LoadSession();
+
+        if (_session is not null && _session.ExpiresAt <= DateTimeOffset.UtcNow.AddMinutes(1))
+        {
+            using var refreshed = await _http.PostAsJsonAsync(
+                "auth/v1/token?grant_type=refresh_token",
+                new { refresh_token = _session.RefreshToken },
+                JsonDefaults.Options,
+                cancellationToken);
+            _session = refreshed.IsSuccessStatusCode ? await SaveSessionAsync(refreshed, cancellationToken) : null;
+
+            if (_session is null)
+            {
+                _settingsStore.DeleteSession();
+            }
+        }
+
+        if (_session is null)
+        {
+            using var signedUp = await _http.PostAsJsonAsync("auth/v1/signup", new { }, JsonDefaults.Options, cancellationToken);
+            _session = await SaveSessionAsync(EnsureSuccess(signedUp), cancellationToken);
+        }
+
+        return _session;
+    }
+
+    private async Task<CloudSession> SaveSessionAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+    {
+        var auth = await ReadAsync<AuthResponse>(response, cancellationToken);
+        var session = new CloudSession
+        {
+            AccessToken = auth.AccessToken,
+            RefreshToken = auth.RefreshToken,
+            UserId = auth.User?.Id ?? "",
+            ExpiresAt = DateTimeOffset.UtcNow.AddSeconds(auth.ExpiresIn)
+        };
+        _settingsStore.SaveSession(session);
+        return session;
+    }
+
+    private static HttpResponseMessage EnsureSuccess(HttpResponseMessage response)
+    {
+        if (!response.IsSuccessStatusCode)
+        {
+            response.Dispose();
+            throw new InvalidOperationException($"Bulut sunucusu isteği reddetti (HTTP {(int)response.StatusCode}).");
+        }
+
+        return response;
+    }
+
+    private static async Task<T> ReadAsync<T>(HttpResponseMessage response, CancellationToken cancellationToken)
+        => await response.Content.ReadFromJsonAsync<T>(JsonDefaults.Options, cancellationToken)
+            ?? throw new InvalidOperationException("Bulut sunucusunun yanıtı okunamadı.");
+}
+
 public sealed class CloudSession
 {
     public string AccessToken { get; set; } = "";
