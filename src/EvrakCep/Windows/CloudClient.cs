@@ -48,7 +48,7 @@ public sealed class CloudClient : IDisposable
     public CloudClient(CloudConfiguration configuration, SettingsStore settingsStore)
     {
         _settingsStore = settingsStore;
-        _http = new HttpClient { BaseAddress = new Uri(configuration.SupabaseUrl + "/"), Timeout = TimeSpan.FromMinutes(2) };
+        _http = new HttpClient { BaseAddress = new Uri(configuration.SupabaseUrl + "/") };
         _http.DefaultRequestHeaders.Add("apikey", configuration.SupabaseAnonKey);
     }
 
