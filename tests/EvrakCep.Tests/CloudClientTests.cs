@@ -47,6 +47,15 @@ public sealed class CloudClientTests
         var pending = await cloud.GetPendingAsync(computerId, default);
         Assert.Equal(2, pending.Count);
 
+        // Quitting as the first document arrives leaves no part of it behind.
+        using var quit = new CancellationTokenSource();
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new QuitBeforeResuming(quit));
+        var cancelled = cloud.DownloadAsync(pending[0], folder, quit.Token);
+        SynchronizationContext.SetSynchronizationContext(context);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cancelled);
+        Assert.Empty(Directory.GetFiles(folder));
+
         foreach (var item in pending)
         {
             await cloud.DownloadAsync(item, folder, default);
@@ -104,6 +113,16 @@ public sealed class CloudClientTests
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => cloud.CreatePairingAsync("Gider", default));
 
         Assert.Equal("Bulut sunucusu isteği reddetti (HTTP 401).", error.Message);
+    }
+
+    // As in the app's window, the user's quit is handled before the download resumes on the answer.
+    private sealed class QuitBeforeResuming(CancellationTokenSource quit) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state)
+        {
+            quit.Cancel();
+            base.Post(callback, state);
+        }
     }
 
     // The phone's side: its own anonymous user, with the calls the mobile app makes.

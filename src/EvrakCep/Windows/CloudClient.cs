@@ -82,8 +82,21 @@ public sealed class CloudClient : IDisposable
     {
         using (var response = await SendAsync(HttpMethod.Get, "storage/v1/object/transfers/" + item.StoragePath, null, cancellationToken))
         {
-            await using var file = new FileStream(FreePath(targetFolder, Path.GetFileName(item.OriginalFilename)), FileMode.CreateNew);
-            await response.Content.CopyToAsync(file, cancellationToken);
+            var path = FreePath(targetFolder, Path.GetFileName(item.OriginalFilename));
+            var file = new FileStream(path, FileMode.CreateNew);
+
+            try
+            {
+                await using (file)
+                {
+                    await response.Content.CopyToAsync(file, cancellationToken);
+                }
+            }
+            catch
+            {
+                File.Delete(path);
+                throw;
+            }
         }
 
         using var _ = await SendAsync(
