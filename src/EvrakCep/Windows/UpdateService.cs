@@ -19,8 +19,7 @@ public static class UpdateService
         using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
         var manifestJson = await http.GetStringAsync(ManifestUrl, cancellationToken);
         var manifest = JsonSerializer.Deserialize<UpdateManifest>(manifestJson, JsonDefaults.Options) ?? throw new InvalidOperationException("Güncelleme bilgisi okunamadı.");
-        Version? remoteVersion;
-        if (!Version.TryParse(manifest.Version, out remoteVersion))
+        if (!Version.TryParse(manifest.Version, out var remoteVersion))
         {
             throw new InvalidOperationException("Güncelleme sürümü geçersiz.");
         }
