@@ -47,14 +47,16 @@ public sealed class CloudClientTests
         var pending = await cloud.GetPendingAsync(computerId, default);
         Assert.Equal(2, pending.Count);
 
-        // Quitting as the first document arrives leaves no part of it behind.
+        // Quitting as the first document arrives leaves it whole or not at all: the quit may come
+        // before the file is written (usually) or, when the answer is already there, after it.
+        var quitFolder = Directory.CreateTempSubdirectory("evrakcep-target-").FullName;
         using var quit = new CancellationTokenSource();
         var context = SynchronizationContext.Current;
         SynchronizationContext.SetSynchronizationContext(new QuitBeforeResuming(quit));
-        var cancelled = cloud.DownloadAsync(pending[0], folder, quit.Token);
+        var quitting = cloud.DownloadAsync(pending[0], quitFolder, quit.Token);
         SynchronizationContext.SetSynchronizationContext(context);
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => cancelled);
-        Assert.Empty(Directory.GetFiles(folder));
+        Assert.True(await Record.ExceptionAsync(() => quitting) is null or OperationCanceledException);
+        Assert.All(Directory.GetFiles(quitFolder), path => Assert.Equal("ilk", File.ReadAllText(path)));
 
         foreach (var item in pending)
         {
